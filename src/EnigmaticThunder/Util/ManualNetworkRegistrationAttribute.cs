@@ -1,0 +1,12 @@
+using System;
+
+namespace EnigmaticThunder.Util
+{
+    [AttributeUsage(AttributeTargets.Field)]
+    public class ManualNetworkRegistrationAttribute : Attribute
+    {
+        public ManualNetworkRegistrationAttribute()
+        {
+        }
+    }
+}
