@@ -9,12 +9,10 @@ namespace BepInEx {
     public class BepInPlugin : Attribute {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
 
         public BepInPlugin(string GUID, string Name, string Version) {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
     }
 
@@ -69,14 +67,14 @@ namespace BepInEx.Configuration {
 
 namespace BepInEx.Logging {
     public class ManualLogSource {
-        public string SourceName { get; }
+        readonly string sourceName;
 
         public ManualLogSource(string sourceName) {
-            SourceName = sourceName;
+            this.sourceName = sourceName;
         }
 
-        public void LogWarning(object data) => Console.WriteLine($"[Warning:{SourceName}] {data}");
+        public void LogWarning(object data) => Console.WriteLine($"[Warning:{sourceName}] {data}");
 
-        public void LogError(object data) => Console.WriteLine($"[Error:{SourceName}] {data}");
+        public void LogError(object data) => Console.WriteLine($"[Error:{sourceName}] {data}");
     }
 }
