@@ -9,7 +9,7 @@ Language language = new Language(args.Length > 0 ? args[0] : "en");
 language.LoadStrings();
 
 foreach (SkinDef skin in BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(BodyCatalog.FindBodyPrefab("MageBody"))]) {
-    Console.WriteLine($"{skin.name}: \"{skin.nameToken}\", based on {skin.baseSkins?[0].name ?? "nothing"}");
+    Console.WriteLine($"{skin.name}: \"{skin.nameToken}\", based on {skin.baseSkins?.FirstOrDefault()?.name ?? "nothing"}");
     foreach (SkinDef.MeshReplacement replacement in skin.meshReplacements ?? []) {
         Console.WriteLine($"    {replacement.renderer.name} -> {replacement.mesh.name}");
     }
