@@ -104,7 +104,7 @@ namespace EndowedArtificer {
                 ModelLocator modelLocator = bodyPrefab.GetComponent<ModelLocator>();
                 GameObject model = modelLocator.modelTransform.gameObject;
                 ModelSkinController skinController = model.GetComponent<ModelSkinController>();
-                Renderer[] rendererInfos = model.GetComponentsInChildren<Renderer>(true);
+                Renderer[] renderers = model.GetComponentsInChildren<Renderer>(true);
 
                 SkinDef cloneSkinDef = ScriptableObject.CreateInstance<SkinDef>();
                 cloneSkinDef.icon = assetBundle.LoadAsset<Sprite>("Assets\\SkinMods\\EndowedArtificer\\Icons\\EndowedArtificerSkinDefinitionIcon.png");
@@ -121,12 +121,12 @@ namespace EndowedArtificer {
                     new SkinDef.MeshReplacement
                     {
                         mesh = assetBundle.LoadAsset<Mesh>("Assets/endowedArti/MageMeshEditAltGearBep.mesh"),
-                        renderer = rendererInfos[6]
+                        renderer = renderers[6]
                     },
                     new SkinDef.MeshReplacement
                     {
                         mesh = assetBundle.LoadAsset<Mesh>("Assets/endowedArti/MageMeshEditAltBep.mesh"),
-                        renderer = rendererInfos[7]
+                        renderer = renderers[7]
                     }
                 };
 
@@ -151,7 +151,7 @@ namespace EndowedArtificer {
                 ModelLocator modelLocator = bodyPrefab.GetComponent<ModelLocator>();
                 GameObject model = modelLocator.modelTransform.gameObject;
                 ModelSkinController skinController = model.GetComponent<ModelSkinController>();
-                Renderer[] rendererInfos = model.GetComponentsInChildren<Renderer>(true);
+                Renderer[] renderers = model.GetComponentsInChildren<Renderer>(true);
 
                 SkinDef cloneSkinDef = ScriptableObject.CreateInstance<SkinDef>();
                 cloneSkinDef.icon = assetBundle.LoadAsset<Sprite>("Assets\\SkinMods\\EndowedArtificer\\Icons\\EndowedArtificerMonsoonSkinDefinitionIcon.png");
@@ -168,12 +168,12 @@ namespace EndowedArtificer {
                     new SkinDef.MeshReplacement
                     {
                         mesh = assetBundle.LoadAsset<Mesh>("Assets/endowedArti/MageMeshEditAltGearBep.mesh"),
-                        renderer = rendererInfos[6]
+                        renderer = renderers[6]
                     },
                     new SkinDef.MeshReplacement
                     {
                         mesh = assetBundle.LoadAsset<Mesh>("Assets/endowedArti/MageMeshEditAltBep.mesh"),
-                        renderer = rendererInfos[7]
+                        renderer = renderers[7]
                     }
                 };
 
@@ -198,7 +198,7 @@ namespace EndowedArtificer {
                 ModelLocator modelLocator = bodyPrefab.GetComponent<ModelLocator>();
                 GameObject model = modelLocator.modelTransform.gameObject;
                 ModelSkinController skinController = model.GetComponent<ModelSkinController>();
-                Renderer[] rendererInfos = model.GetComponentsInChildren<Renderer>(true);
+                Renderer[] renderers = model.GetComponentsInChildren<Renderer>(true);
 
                 SkinDef cloneSkinDef = ScriptableObject.CreateInstance<SkinDef>();
                 cloneSkinDef.icon = assetBundle.LoadAsset<Sprite>("Assets\\SkinMods\\EndowedArtificer\\Icons\\EndowedArtificerAcademicSkinDefinitionIcon.png");
@@ -216,26 +216,26 @@ namespace EndowedArtificer {
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/endowedArti/matArtificerSG_Hopoo.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.On,
                         ignoreOverlays = false,
-                        renderer = rendererInfos[6]
+                        renderer = renderers[6]
                     },
                     new CharacterModel.RendererInfo
                     {
                         defaultMaterial = assetBundle.LoadAsset<Material>("Assets/endowedArti/matArtificerSG_Hopoo.mat"),
                         defaultShadowCastingMode = ShadowCastingMode.On,
                         ignoreOverlays = false,
-                        renderer = rendererInfos[7]
+                        renderer = renderers[7]
                     }
                 };
                 cloneSkinDef.meshReplacements = new SkinDef.MeshReplacement[2] {
                     new SkinDef.MeshReplacement
                     {
                         mesh = assetBundle.LoadAsset<Mesh>("Assets/endowedArti/MageMeshEditAltGearBepSG.mesh"),
-                        renderer = rendererInfos[6]
+                        renderer = renderers[6]
                     },
                     new SkinDef.MeshReplacement
                     {
                         mesh = assetBundle.LoadAsset<Mesh>("Assets/endowedArti/MageMeshEditAltBepSG.mesh"),
-                        renderer = rendererInfos[7]
+                        renderer = renderers[7]
                     }
                 };
 
@@ -260,7 +260,7 @@ namespace EndowedArtificer {
                 ModelLocator modelLocator = bodyPrefab.GetComponent<ModelLocator>();
                 GameObject model = modelLocator.modelTransform.gameObject;
                 ModelSkinController skinController = model.GetComponent<ModelSkinController>();
-                Renderer[] rendererInfos = model.GetComponentsInChildren<Renderer>(true);
+                Renderer[] renderers = model.GetComponentsInChildren<Renderer>(true);
 
                 SkinDef cloneSkinDef = ScriptableObject.CreateInstance<SkinDef>();
                 cloneSkinDef.icon = assetBundle.LoadAsset<Sprite>("Assets\\SkinMods\\EndowedArtificer\\Icons\\EndowedArtificerDiccSkinDefinitionIcon.png");
@@ -277,12 +277,12 @@ namespace EndowedArtificer {
                     new SkinDef.MeshReplacement
                     {
                         mesh = assetBundle.LoadAsset<Mesh>("Assets/endowedArti/MageMeshEditAltGearBepD.mesh"),
-                        renderer = rendererInfos[6]
+                        renderer = renderers[6]
                     },
                     new SkinDef.MeshReplacement
                     {
                         mesh = assetBundle.LoadAsset<Mesh>("Assets/endowedArti/MageMeshEditAltBepD.mesh"),
-                        renderer = rendererInfos[7]
+                        renderer = renderers[7]
                     }
                 };
 
@@ -307,7 +307,7 @@ namespace EndowedArtificer {
                 ModelLocator modelLocator = bodyPrefab.GetComponent<ModelLocator>();
                 GameObject model = modelLocator.modelTransform.gameObject;
                 ModelSkinController skinController = model.GetComponent<ModelSkinController>();
-                Renderer[] rendererInfos = model.GetComponentsInChildren<Renderer>(true);
+                Renderer[] renderers = model.GetComponentsInChildren<Renderer>(true);
 
                 SkinDef cloneSkinDef = ScriptableObject.CreateInstance<SkinDef>();
                 cloneSkinDef.icon = assetBundle.LoadAsset<Sprite>("Assets\\SkinMods\\EndowedArtificer\\Icons\\EndowedArtificerMonsoonDiccSkinDefinitionIcon.png");
@@ -324,12 +324,12 @@ namespace EndowedArtificer {
                     new SkinDef.MeshReplacement
                     {
                         mesh = assetBundle.LoadAsset<Mesh>("Assets/endowedArti/MageMeshEditAltGearBepD.mesh"),
-                        renderer = rendererInfos[6]
+                        renderer = renderers[6]
                     },
                     new SkinDef.MeshReplacement
                     {
                         mesh = assetBundle.LoadAsset<Mesh>("Assets/endowedArti/MageMeshEditAltBepD.mesh"),
-                        renderer = rendererInfos[7]
+                        renderer = renderers[7]
                     }
                 };
 
